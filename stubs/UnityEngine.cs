@@ -94,22 +94,24 @@ namespace UnityEngine
     public class AssetBundle : Object
     {
         readonly Dictionary<string, Object> assets = new Dictionary<string, Object>();
+        Stream stream;
 
-        public static AssetBundle LoadFromStream(Stream stream)
+        // As in Unity, assets are read from the stream when first loaded, so it must stay open.
+        public static AssetBundle LoadFromStream(Stream stream) => new AssetBundle { stream = stream };
+
+        public T LoadAsset<T>(string name) where T : Object
         {
-            var bundle = new AssetBundle();
+            stream.Position = 0;
             foreach (var line in new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
-                if (line.StartsWith('#')) continue;
                 var typeAndName = line.Split(' ', 2);
+                if (line.StartsWith('#') || typeAndName[1] != name || assets.ContainsKey(name)) continue;
                 var asset = (Object)Activator.CreateInstance(typeof(Object).Assembly.GetType("UnityEngine." + typeAndName[0], true));
-                asset.name = typeAndName[1];
-                bundle.assets[asset.name] = asset;
+                asset.name = name;
+                assets[name] = asset;
             }
-            return bundle;
+            return assets.GetValueOrDefault(name) as T;
         }
-
-        public T LoadAsset<T>(string name) where T : Object => assets.GetValueOrDefault(name) as T;
     }
 
     public class Material : Object

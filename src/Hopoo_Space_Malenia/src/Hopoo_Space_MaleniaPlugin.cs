@@ -27,7 +27,7 @@ namespace Hopoo_Space_Malenia
         void Start()
         {
             Instance = this;
-            using var str = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Hopoo_Space_Malenia.sydelinhopoo_space_malenia");
+            var str = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream("Hopoo_Space_Malenia.sydelinhopoo_space_malenia");
             assetBundle = AssetBundle.LoadFromStream(str);
 
             BodyCatalog.availability.CallWhenAvailable(BodyCatalogInit);
