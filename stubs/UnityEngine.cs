@@ -101,16 +101,19 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object
         {
+            if (assets.TryGetValue(name, out var loaded)) return loaded as T;
             stream.Position = 0;
             foreach (var line in new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             {
+                if (line.StartsWith('#')) continue;
                 var typeAndName = line.Split(' ', 2);
-                if (line.StartsWith('#') || typeAndName[1] != name || assets.ContainsKey(name)) continue;
+                if (typeAndName[1] != name) continue;
                 var asset = (Object)Activator.CreateInstance(typeof(Object).Assembly.GetType("UnityEngine." + typeAndName[0], true));
                 asset.name = name;
                 assets[name] = asset;
+                return asset as T;
             }
-            return assets.GetValueOrDefault(name) as T;
+            return null;
         }
     }
 
